@@ -1,0 +1,94 @@
+using Jalronor.PeerReview.OrcidDataManagement.Model;
+using Jalronor.PeerReview.OrcidDataManagement.Repository;
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace Jalronor.PeerReview.OrcidDataManagement.Services
+{
+    /// <summary>
+    /// Fetches all peer-review records for an identifier and stores them in one batch.
+    /// </summary>
+    internal class PeerReviewsService
+    {
+        private PeerReviewRepository reviewRe = new PeerReviewRepository();
+
+        /// <summary>
+        /// Unlike the works call, this has no guards: a failed request, missing property or empty
+        /// external-id array throws to the caller.
+        /// </summary>
+        public async Task<List<DtoReview>> GetPeerReviewAsync(string orcidId)
+        {
+            string url = $"https://pub.orcid.org/v3.0/{orcidId}/peer-reviews";
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Add("Accept", "application/json");
+                var response = await client.GetStringAsync(url);
+                using (JsonDocument doc = JsonDocument.Parse(response))
+                {
+                    var root = doc.RootElement;
+                    var groups = root.GetProperty("group");
+                    var dtos = new List<DtoReview>();
+
+                    foreach (var group in groups.EnumerateArray())
+                    {
+                        var externalIds = group.GetProperty("external-ids")
+                        .GetProperty("external-id");
+
+                        // Read from the group but never stored; each review is saved with the
+                        // identifier passed in.
+                        var orcId = externalIds[0]
+                        .GetProperty("external-id-value")
+                        .GetString();
+
+                        var peerReviewGroup = group.GetProperty("peer-review-group");
+                        // Reviews sit three levels deep: group, peer-review-group, then
+                        // peer-review-summary, and every summary becomes one row.
+                        foreach (var peerReviewGroupItem in peerReviewGroup.EnumerateArray())
+                            foreach (var summary in peerReviewGroupItem.GetProperty("peer-review-summary").EnumerateArray())
+                            {
+                                var reviewType = summary.GetProperty("review-type").GetString();
+                                var source = summary.GetProperty("source")
+                                    .GetProperty("source-name")
+                                    .GetProperty("value")
+                                    .GetString();
+                                var org = summary.GetProperty("convening-organization")
+                                    .GetProperty("name")
+                                    .GetString();
+
+                                // Only the first external id of a summary is used as the review
+                                // id, whatever its type.
+                                var reviewId = summary.GetProperty("external-ids")
+                                    .GetProperty("external-id")[0]
+                                    .GetProperty("external-id-value")
+                                    .GetString();
+                                // Only the completion year is kept; a summary without a completion
+                                // date throws and stops every remaining review.
+                                var completion = summary.GetProperty("completion-date")
+                                    .GetProperty("year")
+                                    .GetProperty("value")
+                                    .GetString();
+
+                                dtos.Add(new DtoReview
+                                {
+                                    OrcidId = orcidId,
+                                    CompletionDate = completion,
+                                    Org = org,
+                                    ReviewId = reviewId,
+                                    ReviewType = reviewType,
+                                    Source = source
+                                });
+
+                            }
+                    }
+                    // Called even with an empty list, which opens a connection and inserts
+                    // nothing.
+                    reviewRe.AddPeerReview(dtos);
+                    return dtos;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using Microsoft.Extensions.Configuration;
+
+namespace Jalronor.PeerReview.OrcidDataManagement.Utility
+{
+    internal class DBConnection
+    {
+        /// <summary>
+        /// Read once on first use of the class; appsettings.json is required, so a missing file
+        /// throws when this initializer runs.
+        /// </summary>
+        public static string connection { get; set; } = GetConfig().GetConnectionString("DbConnection");
+
+        public static IConfigurationRoot GetConfig()
+        {
+            var builder = new ConfigurationBuilder()
+            .AddJsonFile($"appsettings.json", false, true);
+            return builder.Build();
+        }
+    }
+}
