@@ -6,7 +6,7 @@ namespace Stubs
 {
     /// <summary>
     /// Starts the stand-ins of this folder for the servers that the program needs: SQL Server on
-    /// localhost:1433.
+    /// localhost:1433 and the ORCID public API on 127.0.0.1:8099.
     /// </summary>
     internal class Program
     {
@@ -25,7 +25,9 @@ namespace Stubs
             folder = Path.GetFullPath(folder);
             Directory.CreateDirectory(folder);
             new SqlServerStandIn(Path.Combine(AppContext.BaseDirectory, "schema.sql"), folder).Start(1433);
+            OrcidStandIn.Start("http://127.0.0.1:8099/", Path.Combine(AppContext.BaseDirectory, "orcid"));
             Console.WriteLine($"SQL Server stand-in on localhost:1433, tables in {folder}");
+            Console.WriteLine("ORCID public API stand-in on http://127.0.0.1:8099/v3.0");
         }
     }
 }

@@ -1,5 +1,6 @@
 using Jalronor.PeerReview.OrcidDataManagement.Model;
 using Jalronor.PeerReview.OrcidDataManagement.Repository;
+using Jalronor.PeerReview.OrcidDataManagement.Utility;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -30,7 +31,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
             }
             // The list call returns only summaries, so each work needs a second request by
             // put-code to get contributors and external ids.
-            string url = $"https://pub.orcid.org/v3.0/{orcidId}/works";
+            string url = $"{DBConnection.orcidApiUrl}/{orcidId}/works";
             using (var client = new HttpClient())
             {
                 // Without this header the registry may answer in XML, and JsonDocument.Parse would
@@ -64,7 +65,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
                                         if (!string.IsNullOrEmpty(putCode))
                                         {
                                             // Fetch detailed work info using put-code
-                                            string workUrl = $"https://pub.orcid.org/v3.0/{orcidId}/work/{putCode}";
+                                            string workUrl = $"{DBConnection.orcidApiUrl}/{orcidId}/work/{putCode}";
                                             var workResponse = await client.GetAsync(workUrl);
                                             if (workResponse.IsSuccessStatusCode)
                                             {

@@ -1,5 +1,6 @@
 using Jalronor.PeerReview.OrcidDataManagement.Model;
 using Jalronor.PeerReview.OrcidDataManagement.Repository;
+using Jalronor.PeerReview.OrcidDataManagement.Utility;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -21,7 +22,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
         /// </summary>
         public async Task<List<DtoReview>> GetPeerReviewAsync(string orcidId)
         {
-            string url = $"https://pub.orcid.org/v3.0/{orcidId}/peer-reviews";
+            string url = $"{DBConnection.orcidApiUrl}/{orcidId}/peer-reviews";
             using (var client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
