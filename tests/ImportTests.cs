@@ -71,6 +71,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Tests
             {
                 "review|Example Review Registry|Example University Press|ERR-0451|2019",
                 "evaluation|Josiah Carberry|Society for Open Review|10.5555/rev.2022.3|2022",
+                "review|Josiah Carberry|Society for Open Review|SOR-77|N/A",
             }, _fixture.Rows("PeerReviews", "0000-0002-1825-0097", ReviewColumns));
         }
 

@@ -49,6 +49,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Repository
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
             }
         }

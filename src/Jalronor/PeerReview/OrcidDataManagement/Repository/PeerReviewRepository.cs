@@ -44,6 +44,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Repository
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
             }
         }

@@ -176,8 +176,8 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
                         {
                             Console.WriteLine("No works found for the specified ORCID iD.");
                         }
-                        // Reached only when parsing succeeds; the list holds every work gathered,
-                        // whether or not the database insert succeeded.
+                        // Reached only when parsing and saving succeed; a failed insert is caught
+                        // below, and the list of every work gathered is returned all the same.
                         return manuscripts;
                     }
                 }

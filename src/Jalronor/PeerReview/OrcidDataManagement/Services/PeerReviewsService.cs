@@ -17,8 +17,8 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
         private PeerReviewRepository reviewRe = new PeerReviewRepository();
 
         /// <summary>
-        /// Unlike the works call, this has no guards: a failed request, missing property or empty
-        /// external-id array throws to the caller.
+        /// Unlike the works call, this has few guards: a failed request, missing property, failed
+        /// insert or empty external-id array of a summary throws to the caller.
         /// </summary>
         public async Task<List<DtoReview>> GetPeerReviewAsync(string orcidId)
         {
@@ -39,10 +39,12 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
                         .GetProperty("external-id");
 
                         // Read from the group but never stored; each review is saved with the
-                        // identifier passed in.
-                        var orcId = externalIds[0]
+                        // identifier passed in. A group without external ids reads null.
+                        var orcId = externalIds.ValueKind == JsonValueKind.Array && externalIds.GetArrayLength() > 0
+                        ? externalIds[0]
                         .GetProperty("external-id-value")
-                        .GetString();
+                        .GetString()
+                        : null;
 
                         var peerReviewGroup = group.GetProperty("peer-review-group");
                         // Reviews sit three levels deep: group, peer-review-group, then
@@ -66,11 +68,13 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
                                     .GetProperty("external-id-value")
                                     .GetString();
                                 // Only the completion year is kept; a summary without a completion
-                                // date throws and stops every remaining review.
-                                var completion = summary.GetProperty("completion-date")
-                                    .GetProperty("year")
-                                    .GetProperty("value")
-                                    .GetString();
+                                // date or year is stored with "N/A".
+                                var completionDate = summary.GetProperty("completion-date");
+                                var completion = completionDate.ValueKind == JsonValueKind.Object
+                                    && completionDate.TryGetProperty("year", out JsonElement year)
+                                    && year.ValueKind == JsonValueKind.Object
+                                    ? year.GetProperty("value").GetString()
+                                    : "N/A";
 
                                 dtos.Add(new DtoReview
                                 {
