@@ -13,7 +13,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Repository
     internal class ManuscriptRepository
     {
         private string _connectionString = DBConnection.connection;
-        public void AddmanualScript(List<DtoManuscript> dtomanul)
+        public void AddManuscript(List<DtoManuscript> dtomanul)
         {
             List<DtoManuscript> dtos = dtomanul;
             using (var conn = new SqlConnection(_connectionString))

@@ -17,7 +17,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
     internal class ManuscriptService
     {
         private readonly PeerReviewRepository _repo;
-        private ManuscriptRepository manualscript = new ManuscriptRepository();
+        private ManuscriptRepository manuscriptRepository = new ManuscriptRepository();
         /// <summary>
         /// Returns an empty list on a blank identifier, a failed list request or any exception; a
         /// failed detail request skips only that work.
@@ -169,7 +169,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
                             // reading means nothing from this run is stored.
                             if (manuscripts.Count > 0)
                             {
-                                manualscript.AddmanualScript(manuscripts);
+                                manuscriptRepository.AddManuscript(manuscripts);
                             }
                         }
                         else

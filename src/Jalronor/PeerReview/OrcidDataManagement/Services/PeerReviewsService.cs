@@ -14,7 +14,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
     /// </summary>
     internal class PeerReviewsService
     {
-        private PeerReviewRepository reviewRe = new PeerReviewRepository();
+        private PeerReviewRepository reviewRepository = new PeerReviewRepository();
 
         /// <summary>
         /// Unlike the works call, this has few guards: a failed request, missing property, failed
@@ -90,7 +90,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
                     }
                     // Called even with an empty list, which opens a connection and inserts
                     // nothing.
-                    reviewRe.AddPeerReview(dtos);
+                    reviewRepository.AddPeerReview(dtos);
                     return dtos;
                 }
             }
