@@ -10,7 +10,7 @@ class Program
         // falls through to the fixed identifier and waits for Enter.
         if (args.Length == 1 && !string.IsNullOrEmpty(args[0]))
         {
-            string orcidId = Convert.ToString(args[0]);
+            string orcidId = args[0];
             GatewayPeerReview peer = new GatewayPeerReview();
             peer.ExecuteService(orcidId);
 

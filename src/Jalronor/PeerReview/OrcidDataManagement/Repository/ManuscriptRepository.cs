@@ -13,9 +13,8 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Repository
     internal class ManuscriptRepository
     {
         private string _connectionString = DBConnection.connection;
-        public void AddManuscript(List<DtoManuscript> dtomanul)
+        public void AddManuscript(List<DtoManuscript> dtos)
         {
-            List<DtoManuscript> dtos = dtomanul;
             using (var conn = new SqlConnection(_connectionString))
             {
                 // Opening sits outside the try, so a connection failure propagates to the caller

@@ -14,9 +14,8 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Repository
     internal class PeerReviewRepository
     {
         private string _connectionString = DBConnection.connection;
-        public void AddPeerReview(List<DtoReview> dtoReview)
+        public void AddPeerReview(List<DtoReview> dtos)
         {
-            List<DtoReview> dtos = dtoReview;
             using (var conn = new SqlConnection(_connectionString))
             {
                 // A connection failure here is not caught by the try below and propagates to the

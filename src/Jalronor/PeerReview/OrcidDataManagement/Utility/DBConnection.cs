@@ -17,7 +17,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Utility
         public static IConfigurationRoot GetConfig()
         {
             var builder = new ConfigurationBuilder()
-            .AddJsonFile($"appsettings.json", false, true)
+            .AddJsonFile("appsettings.json", false, true)
             .AddEnvironmentVariables();
             return builder.Build();
         }
