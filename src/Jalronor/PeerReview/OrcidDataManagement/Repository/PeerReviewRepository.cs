@@ -4,7 +4,6 @@ using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Reflection.PortableExecutable;
 
 namespace Jalronor.PeerReview.OrcidDataManagement.Repository
 {

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace Jalronor.PeerReview.OrcidDataManagement.Services
@@ -16,7 +15,6 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
     /// </summary>
     internal class ManuscriptService
     {
-        private readonly PeerReviewRepository _repo;
         private ManuscriptRepository manuscriptRepository = new ManuscriptRepository();
         /// <summary>
         /// Returns an empty list on a blank identifier, a failed list request or any exception; a
