@@ -40,7 +40,7 @@ namespace Jalronor.PeerReview.OrcidDataManagement.Services
 
                         // Read from the group but never stored; each review is saved with the
                         // identifier passed in. A group without external ids reads null.
-                        var orcId = externalIds.ValueKind == JsonValueKind.Array && externalIds.GetArrayLength() > 0
+                        var groupId = externalIds.ValueKind == JsonValueKind.Array && externalIds.GetArrayLength() > 0
                         ? externalIds[0]
                         .GetProperty("external-id-value")
                         .GetString()
